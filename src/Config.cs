@@ -22,10 +22,13 @@ namespace ZoteroLegend {
         public Dictionary<string, PointD> Positions = new Dictionary<string, PointD>();
 
         /// <summary>
-        /// Reads UTF-8 with or without a byte order mark; a missing or malformed file throws.
+        /// Reads UTF-8 with or without a byte order mark; a missing, empty or malformed file throws.
         /// </summary>
         public static Config Load(string path) {
-            return new JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(path, Encoding.UTF8));
+            Config cfg = new JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(path, Encoding.UTF8));
+            // An empty file deserializes to null; throwing lets LoadConfigSafe fall back to defaults.
+            if (cfg == null) throw new InvalidDataException("colors.json is empty");
+            return cfg;
         }
 
         public string ToJson() {

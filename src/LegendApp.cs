@@ -160,7 +160,9 @@ namespace ZoteroLegend {
 
             int awareness;
             int hr = Native.GetProcessDpiAwareness(Process.GetCurrentProcess().Handle, out awareness);
-            int sysDpi = Native.GetDeviceCaps(Native.GetDC(IntPtr.Zero), 88);
+            IntPtr screenDc = Native.GetDC(IntPtr.Zero);
+            int sysDpi = Native.GetDeviceCaps(screenDc, 88);
+            Native.ReleaseDC(IntPtr.Zero, screenDc);
             // A non-positive result keeps systemScale at 1.0; a reading of 120 gives 1.25.
             if (sysDpi > 0) systemScale = sysDpi / 96.0;
             LogMsg("dpi awareness hr=" + hr + " value=" + awareness + " sysDpi=" + sysDpi
@@ -333,7 +335,8 @@ namespace ZoteroLegend {
                 // Tag carries the ColorDef to the mouse handlers and ToggleCard.
                 el.Tag = cd;
 
-                // ParseColor returns opaque grey for empty input or an unsupported length.
+                // ParseColor returns opaque grey for empty input, an unsupported length or a
+                // non-hex digit.
                 Color c = ParseColor(cd.Hex);
                 if (cd.Disabled) {
                     // 停用色：描边 + 浅底
@@ -624,6 +627,7 @@ namespace ZoteroLegend {
                 foreach (Process p in Process.GetProcessesByName("zotero")) {
                     zoteroPids.Add((uint)p.Id);
                     if (p.MainWindowHandle != IntPtr.Zero) best = p.MainWindowHandle;
+                    p.Dispose();
                 }
             } catch (Exception ex) { Log(ex); }
             if (best != IntPtr.Zero) zoteroHwnd = best;
@@ -836,6 +840,7 @@ namespace ZoteroLegend {
                 }
             }
             IntPtr hIcon = bmp.GetHicon();
+            bmp.Dispose();
             return System.Drawing.Icon.FromHandle(hIcon);
         }
 
@@ -846,7 +851,7 @@ namespace ZoteroLegend {
         /// </summary>
         void Shutdown() {
             try { poll.Stop(); } catch { }
-            try { if (tray != null) { tray.Visible = false; tray.Dispose(); tray = null; } } catch { }
+            try { if (tray != null) { tray.Visible = false; Native.DestroyIcon(tray.Icon.Handle); tray.Dispose(); tray = null; } } catch { }
             try { win.Close(); } catch { }
             Application.Current.Shutdown();
         }
@@ -866,8 +871,8 @@ namespace ZoteroLegend {
 
         /// <summary>
         /// Accepts an optional '#' and 3, 4, 6 or 8 hex digits, with alpha first in the 4- and
-        /// 8-digit forms; "#F80" expands to FF8800 and gives opaque 255,136,0. Empty input or any
-        /// other length gives opaque grey 128, and non-hex digits make Convert.ToByte throw.
+        /// 8-digit forms; "#F80" expands to FF8800 and gives opaque 255,136,0. Empty input, any
+        /// other length or a non-hex digit gives opaque grey 128.
         /// </summary>
         static Color ParseColor(string hex) {
             if (string.IsNullOrEmpty(hex)) return Color.FromArgb(255, 128, 128, 128);
@@ -876,6 +881,7 @@ namespace ZoteroLegend {
             if (s.Length == 3) s = "" + s[0] + s[0] + s[1] + s[1] + s[2] + s[2];
             if (s.Length == 4) s = "" + s[0] + s[0] + s[1] + s[1] + s[2] + s[2] + s[3] + s[3];
             if (s.Length != 6 && s.Length != 8) return Color.FromArgb(255, 128, 128, 128);
+            foreach (char ch in s) if (!Uri.IsHexDigit(ch)) return Color.FromArgb(255, 128, 128, 128);
             byte a = 255; int off = 0;
             if (s.Length == 8) { a = Convert.ToByte(s.Substring(0, 2), 16); off = 2; }
             byte r = Convert.ToByte(s.Substring(off, 2), 16);

@@ -29,6 +29,12 @@ namespace ZoteroLegend {
         public static extern IntPtr GetDC(IntPtr hwnd);
 
         [DllImport("user32.dll")]
+        public static extern int ReleaseDC(IntPtr hwnd, IntPtr hdc);
+
+        [DllImport("user32.dll")]
+        public static extern bool DestroyIcon(IntPtr hicon);
+
+        [DllImport("user32.dll")]
         public static extern bool GetCursorPos(out POINT pt);
 
         [DllImport("user32.dll")]

@@ -50,6 +50,7 @@ namespace ZoteroLegend.Tests {
         [Fact]
         public void BrokenOrMissingFileThrowsAndDefaultsGiveTheColors() {
             Assert.ThrowsAny<Exception>(delegate { Config.Load(TempFile("{\"Colors\":[")); });
+            Assert.ThrowsAny<Exception>(delegate { Config.Load(TempFile("")); });
             Assert.ThrowsAny<Exception>(delegate { Config.Load(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json")); });
             Assert.Equal(TrayOrder, Config.Defaults().Colors.ConvertAll(delegate(ColorDef c) { return c.Hex; }).ToArray());
         }
