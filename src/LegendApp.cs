@@ -550,10 +550,10 @@ namespace ZoteroLegend {
                 if (!visible) return;
 
                 // 屏幕切换：换屏后应用该屏默认位置（按其 DPI 重算），不残留旧屏尺寸
-                PosInfo ziPoll = MonitorOf(zoteroHwnd);
-                if (ziPoll.device != currentDevice) {
-                    currentDevice = ziPoll.device;
-                    if (!dragging) PlaceWindow(ziPoll, false);
+                PosInfo pi = MonitorOf(zoteroHwnd);
+                if (pi.device != currentDevice) {
+                    currentDevice = pi.device;
+                    if (!dragging) PlaceWindow(pi, false);
                 }
 
                 // Re-asserts HWND_TOPMOST every TopmostRefreshMs without moving, sizing or
