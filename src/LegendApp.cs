@@ -221,15 +221,14 @@ namespace ZoteroLegend {
             // SourceInitialized fires during the first Show, once the HWND exists.
             win.SourceInitialized += OnSourceInitialized;
 
-            var root = new Grid();
-            root.Width = NominalWidth;
-            rootGrid = root;
-            win.Content = root;
+            rootGrid = new Grid();
+            rootGrid.Width = NominalWidth;
+            win.Content = rootGrid;
 
             stack = new StackPanel();
             stack.HorizontalAlignment = HorizontalAlignment.Center;
             stack.VerticalAlignment = VerticalAlignment.Top;
-            root.Children.Add(stack);
+            rootGrid.Children.Add(stack);
 
             dotsPanel = new StackPanel();
             dotsPanel.Orientation = Orientation.Horizontal;
@@ -450,9 +449,7 @@ namespace ZoteroLegend {
             // Screen pixels from Win32 avoid converting WPF units when the monitors have different
             // DPI.
             Native.GetCursorPos(out startCursor);
-            RECT rc;
-            Native.GetWindowRect(hwnd, out rc);
-            startRect = rc;
+            Native.GetWindowRect(hwnd, out startRect);
             el.CaptureMouse();
             e.Handled = true;
         }
